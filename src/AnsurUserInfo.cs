@@ -1122,8 +1122,8 @@ namespace AnsurUserManagement
                                cmdSelect.Parameters.Add("@SignaturePasswordChanged", SqlDbType.Bit);
                                cmdSelect.Parameters.Add("@IsEnabled", SqlDbType.Bit);
                                cmdSelect.Parameters["@UserName"].Value = "admin";
-                               cmdSelect.Parameters["@LoginPassword"].Value = "admin";
-                               cmdSelect.Parameters["@SignaturePassword"].Value = "sign";
+                               cmdSelect.Parameters["@LoginPassword"].Value = EncryptPassword("admin");
+                               cmdSelect.Parameters["@SignaturePassword"].Value = EncryptPassword("sign");
                                cmdSelect.Parameters["@AuthorityLevel"].Value = 1;
                                cmdSelect.Parameters["@PasswordExpiryDuration"].Value = 2;
                                cmdSelect.Parameters["@FirstName"].Value = "Admin";
