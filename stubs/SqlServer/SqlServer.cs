@@ -126,7 +126,7 @@ namespace SqlServerStandIn
             sql = Regex.Replace(sql, @"^\s*TRUNCATE\s+TABLE\b", "DELETE FROM", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\bCOLLATE\s+(\w+)", match =>
                 match.Groups[1].Value.IndexOf("_CS_", StringComparison.OrdinalIgnoreCase) >= 0 ? "COLLATE BINARY" : "COLLATE NOCASE", RegexOptions.IgnoreCase);
-            sql = Regex.Replace(sql, @"\b(n?(?:var)?char\s*\(\s*(?:\d+|max)\s*\))(?!\s*COLLATE)", "$1 COLLATE NOCASE", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\b(varchar\s*\(\s*\d+\s*\))", "$1 COLLATE NOCASE", RegexOptions.IgnoreCase);
             sql = Regex.Replace(sql, @"\b(dateadd|datediff)\s*\(\s*(\w+)\s*,", "$1('$2',", RegexOptions.IgnoreCase);
             return Regex.Replace(sql, @"@\w+", match => match.Value.ToLowerInvariant());
         }
@@ -140,7 +140,7 @@ namespace SqlServerStandIn
                 {
                     client = await listener.AcceptTcpClientAsync();
                 }
-                catch (Exception) when (!listener.Server.IsBound)
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
                 {
                     return;
                 }

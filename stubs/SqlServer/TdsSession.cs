@@ -15,7 +15,7 @@ namespace SqlServerStandIn
     internal sealed class TdsSession
     {
         private const byte PreLogin = 0x12, Login7 = 0x10, SqlBatch = 0x01, Rpc = 0x03, Attention = 0x06, TabularResult = 0x04;
-        private const byte IntN = 0x26, BitN = 0x68, FloatN = 0x6D, DateTimeN = 0x6F, BigVarChar = 0xA7, BigChar = 0xAF, NVarChar = 0xE7, NChar = 0xEF;
+        private const byte IntN = 0x26, BitN = 0x68, DateTimeN = 0x6F, BigVarChar = 0xA7, NVarChar = 0xE7;
         private const ushort DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20, SelectCommand = 0xC1;
         private const ushort ExecuteSqlProcId = 10;
         // SQL_Latin1_General_CP1_CI_AS, SQL Server's default collation.
@@ -41,16 +41,26 @@ namespace SqlServerStandIn
             {
                 while (ReadMessage(out byte type, out byte[] data))
                 {
-                    if (type == PreLogin)
-                        Send(PreLoginResponse());
-                    else if (type == Login7 && !Login(data))
-                        break;
-                    else if (type == SqlBatch)
-                        Execute(Encoding.Unicode.GetString(data, BitConverter.ToInt32(data, 0), data.Length - BitConverter.ToInt32(data, 0)), new List<KeyValuePair<string, object>>());
-                    else if (type == Rpc)
-                        ExecuteRpc(data);
-                    else if (type == Attention)
-                        Send(Done(new BinaryWriter(new MemoryStream()), DoneAttention, 0, 0));
+                    switch (type)
+                    {
+                        case PreLogin:
+                            Send(PreLoginResponse());
+                            break;
+                        case Login7:
+                            if (!Login(data))
+                                return;
+                            break;
+                        case SqlBatch:
+                            int headersLength = BitConverter.ToInt32(data, 0);
+                            Execute(Encoding.Unicode.GetString(data, headersLength, data.Length - headersLength), new List<KeyValuePair<string, object>>());
+                            break;
+                        case Rpc:
+                            ExecuteRpc(data);
+                            break;
+                        case Attention:
+                            Send(Done(new BinaryWriter(new MemoryStream()), DoneAttention, 0, 0));
+                            break;
+                    }
                 }
             }
             catch (IOException)
@@ -132,7 +142,7 @@ namespace SqlServerStandIn
         {
             BinaryWriter w = new BinaryWriter(new MemoryStream());
             string requested = LoginString(data, 68);
-            string hosted = requested.Length == 0 ? server.Databases[0] : server.HostedName(requested);
+            string hosted = server.HostedName(requested);
             if (hosted == null)
             {
                 Error(w, 4060, 11, "Cannot open database \"" + requested + "\" requested by the login. The login failed.");
@@ -157,16 +167,18 @@ namespace SqlServerStandIn
             return true;
         }
 
-        // sp_executesql: the statement, the parameters' declarations, then the parameters by name.
+        // sp_executesql, called by its procedure id: the statement, the parameters' declarations, then the parameters by name.
         private void ExecuteRpc(byte[] data)
         {
             int at = BitConverter.ToInt32(data, 0);
-            int nameLength = BitConverter.ToUInt16(data, at);
-            at += 2;
-            bool isExecuteSql = nameLength == 0xFFFF
-                ? BitConverter.ToUInt16(data, at) == ExecuteSqlProcId
-                : Encoding.Unicode.GetString(data, at, nameLength * 2).Equals("sp_executesql", StringComparison.OrdinalIgnoreCase);
-            at += (nameLength == 0xFFFF ? 2 : nameLength * 2) + 2;
+            if (BitConverter.ToUInt16(data, at) != 0xFFFF || BitConverter.ToUInt16(data, at + 2) != ExecuteSqlProcId)
+            {
+                BinaryWriter w = new BinaryWriter(new MemoryStream());
+                Error(w, 2812, 16, "Only sp_executesql can be called here.");
+                Send(Done(w, DoneError, 0, 0));
+                return;
+            }
+            at += 6;
             List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
             while (at < data.Length)
             {
@@ -174,31 +186,24 @@ namespace SqlServerStandIn
                 at += 1 + data[at] * 2 + 1;
                 parameters.Add(new KeyValuePair<string, object>(name, ReadValue(data, ref at)));
             }
-            if (!isExecuteSql || parameters.Count == 0 || !(parameters[0].Value is string statement))
-            {
-                BinaryWriter w = new BinaryWriter(new MemoryStream());
-                Error(w, 2812, 16, "Only sp_executesql with a statement can be called here.");
-                Send(Done(w, DoneError, 0, 0));
-                return;
-            }
-            Execute(statement, parameters.Skip(2).ToList());
+            Execute((string)parameters[0].Value, parameters.Skip(2).ToList());
         }
 
         private static object ReadValue(byte[] data, ref int at)
         {
             byte type = data[at++];
-            if (type == NVarChar || type == BigVarChar || type == NChar || type == BigChar)
+            if (type == NVarChar || type == BigVarChar)
             {
                 at += 2 + Collation.Length;
                 int length = BitConverter.ToUInt16(data, at);
                 at += 2;
                 if (length == 0xFFFF)
                     return DBNull.Value;
-                string text = (type == NVarChar || type == NChar ? Encoding.Unicode : Encoding.Latin1).GetString(data, at, length);
+                string text = (type == NVarChar ? Encoding.Unicode : Encoding.Latin1).GetString(data, at, length);
                 at += length;
                 return text;
             }
-            if (type != IntN && type != BitN && type != FloatN && type != DateTimeN)
+            if (type != IntN && type != BitN && type != DateTimeN)
                 throw new NotSupportedException("Parameters of TDS type 0x" + type.ToString("X2") + " are not supported.");
             int size = data[at + 1];
             at += 2 + size;
@@ -207,13 +212,9 @@ namespace SqlServerStandIn
                 return DBNull.Value;
             if (type == BitN)
                 return data[value] != 0;
-            if (type == FloatN)
-                return size == 4 ? BitConverter.ToSingle(data, value) : BitConverter.ToDouble(data, value);
             if (type == DateTimeN)
-                return size == 4
-                    ? BaseDate.AddDays(BitConverter.ToUInt16(data, value)).AddMinutes(BitConverter.ToUInt16(data, value + 2))
-                    : BaseDate.AddDays(BitConverter.ToInt32(data, value)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(data, value + 4) * 10 / 3.0));
-            return size == 1 ? data[value] : size == 2 ? BitConverter.ToInt16(data, value) : size == 4 ? BitConverter.ToInt32(data, value) : BitConverter.ToInt64(data, value);
+                return BaseDate.AddDays(BitConverter.ToInt32(data, value)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(data, value + 4) * 10 / 3.0));
+            return BitConverter.ToInt32(data, value);
         }
 
         private void Execute(string sql, List<KeyValuePair<string, object>> parameters)
@@ -241,7 +242,7 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            catch (Exception e) when (e is SqliteException || e is NotSupportedException || e is FormatException || e is InvalidOperationException)
+            catch (Exception e)
             {
                 w = new BinaryWriter(new MemoryStream());
                 Error(w, 50000, 16, e.Message);
@@ -287,32 +288,26 @@ namespace SqlServerStandIn
             Done(w, DoneMore | DoneCount, SelectCommand, rows.Count);
         }
 
-        // The SQL Server type of a column: from its declared type, else (an expression) from its values.
+        // The SQL Server type of a column: from its declared type, else (an expression) from its values,
+        // where a date is text in the stored format.
         private static byte ColumnType(string declared, IEnumerable<object> values)
         {
             switch (declared.ToLowerInvariant())
             {
                 case "int":
-                case "integer":
-                case "bigint":
-                case "smallint":
-                case "tinyint":
                     return IntN;
                 case "bit":
                     return BitN;
                 case "datetime":
                     return DateTimeN;
-                case "float":
-                case "real":
-                    return FloatN;
+                case "varchar":
+                    return NVarChar;
             }
             object first = values.FirstOrDefault(value => !(value is DBNull));
             if (first is long)
                 return IntN;
-            if (first is double)
-                return FloatN;
             bool isDate = first is string text && DateTime.TryParseExact(text, SqlServer.DateFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
-            return isDate && declared == "TEXT" ? DateTimeN : NVarChar;
+            return isDate ? DateTimeN : NVarChar;
         }
 
         private static void Value(BinaryWriter w, byte type, object value)
@@ -333,11 +328,6 @@ namespace SqlServerStandIn
             {
                 w.Write((byte)1);
                 w.Write((byte)(Convert.ToInt64(value) != 0 ? 1 : 0));
-            }
-            else if (type == FloatN)
-            {
-                w.Write((byte)8);
-                w.Write(Convert.ToDouble(value));
             }
             else if (type == DateTimeN)
             {
