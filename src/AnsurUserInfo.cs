@@ -232,7 +232,7 @@ namespace AnsurUserManagement
                 {
                     if (isExpressInstalled(sServerName))
                     {
-                        msConnectionString = "Server=.\\" + sServerName + ";Database=" + sDataBaseName + ";User ID=" + sUID + ";Password=" + sPwd;
+                        msConnectionString = new SqlConnectionStringBuilder { DataSource = ".\\" + sServerName, InitialCatalog = sDataBaseName, UserID = sUID, Password = sPwd }.ConnectionString;
                         if (IsDataBaseAvailable(sDataBaseName, bConnectionTimeOut))
                         {
                             bRetValue = Flags.DB_AVAILABLE;
@@ -255,7 +255,7 @@ namespace AnsurUserManagement
                     sIPAddress = System.Net.Dns.GetHostEntry(sIPAddress).AddressList[0].ToString();
                     if (Ping(sIPAddress, iTimeOut))
                     {
-                        msConnectionString = "Server=" + sIPAddress + "\\" + sServerName + ";Database=" + sDataBaseName + ";User ID=" + sUID + ";Password=" + sPwd;
+                        msConnectionString = new SqlConnectionStringBuilder { DataSource = sIPAddress + "\\" + sServerName, InitialCatalog = sDataBaseName, UserID = sUID, Password = sPwd }.ConnectionString;
                         if (IsDataBaseAvailable(sDataBaseName, bConnectionTimeOut))
                         {
                             bRetValue = Flags.DB_AVAILABLE;
@@ -279,12 +279,12 @@ namespace AnsurUserManagement
         {
             if (string.IsNullOrEmpty(strPassword) == false)
 	        {
-		        byte[] EncryptedPwd = System.Text.Encoding.ASCII.GetBytes(strPassword);
+		        byte[] EncryptedPwd = System.Text.CodePagesEncodingProvider.Instance.GetEncoding(1252).GetBytes(strPassword);
                 for (int i = 0; i < EncryptedPwd.Length; i++)
                 {
-                    EncryptedPwd[i] = Convert.ToByte(Convert.ToInt64(EncryptedPwd[i]) + 4);
+                    EncryptedPwd[i] = (byte)(EncryptedPwd[i] + 4);
                 }
-                strPassword = System.Text.Encoding.ASCII.GetString(EncryptedPwd);
+                strPassword = System.Text.CodePagesEncodingProvider.Instance.GetEncoding(1252).GetString(EncryptedPwd);
 	        }
 
             return strPassword;
@@ -294,12 +294,12 @@ namespace AnsurUserManagement
         {
             if (string.IsNullOrEmpty(strPassword) == false)
             {
-                byte[] DecryptedPwd = System.Text.Encoding.ASCII.GetBytes(strPassword);
+                byte[] DecryptedPwd = System.Text.CodePagesEncodingProvider.Instance.GetEncoding(1252).GetBytes(strPassword);
                 for (int i = 0; i < DecryptedPwd.Length; i++)
                 {
-                    DecryptedPwd[i] = Convert.ToByte(Convert.ToInt64(DecryptedPwd[i]) - 4);
+                    DecryptedPwd[i] = (byte)(DecryptedPwd[i] - 4);
                 }
-                strPassword = System.Text.Encoding.ASCII.GetString(DecryptedPwd);
+                strPassword = System.Text.CodePagesEncodingProvider.Instance.GetEncoding(1252).GetString(DecryptedPwd);
             }
             return strPassword;
         }
@@ -373,7 +373,7 @@ namespace AnsurUserManagement
                                            }
                                            dtrSelect.Close();
 
-                                           if ((OldAuthority != 1) || (GetnoOfAdminstrator() > 1)) ////if you are updating an old administrator's authority and if there is only one administrator his authority cannot be modified               
+                                           if ((OldAuthority != 1) || (AuthorityLevel == 1) || (GetnoOfAdminstrator() > 1)) ////if you are updating an old administrator's authority and if there is only one administrator his authority cannot be modified               
                                            {
                                                //checking the previous password with that of the new one
                                                if (LoginPassword != OldLoginPassword)
@@ -575,11 +575,11 @@ namespace AnsurUserManagement
                        using (SqlCommand cmd1 = new SqlCommand("select Username,LoginPassword from UserDetails where Username =@UserName COLLATE SQL_Latin1_General_CP1_CS_AS", cn))
                        {
                            cmd1.Parameters.Add("@UserName", SqlDbType.VarChar).Value = UserName ?? string.Empty;
-                           cn.Open();
                            SqlDataReader dtrSelect = null;
                            {                          
                                try
                                {
+                                   cn.Open();
                                    dtrSelect = (cmd1.ExecuteReader());
                                    {
                                        if (dtrSelect.HasRows == true)

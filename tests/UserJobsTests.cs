@@ -48,6 +48,10 @@ namespace AnsurUserManagement.Tests
                 (carol.LoginPassword, carol.SignaturePassword, carol.authorityLevel, carol.passwordExpiration, carol.firstName, carol.lastName));
             Assert.Equal(1, carol.loginpasswordchanged);
             Assert.Equal(0, carol.signaturepasswordChanged);
+
+            // The only administrator keeps level 1, so the rest of the update goes through.
+            Assert.Equal(1, users.UpdateUserDetails("admin", "admin2", "sign", 1, 4, "Ad", "Min"));
+            Assert.Equal(1, users.ValidateUser("admin", "admin2"));
         }
 
         [Fact]
@@ -81,6 +85,9 @@ namespace AnsurUserManagement.Tests
             Assert.Equal(0, users.ValidateUser("erin", "pw-3"));
             Assert.Equal(0, users.ValidateUser("Erin", "Pw-3"));
             Assert.Equal(0, users.ValidateUser("nobody", "Pw-3"));
+
+            AddUser("hugo", "Grüße|~", 2);
+            Assert.Equal(2, users.ValidateUser("hugo", "Grüße|~"));
         }
 
         [Fact]

@@ -199,7 +199,7 @@ namespace SqlServerStandIn
                 at += 2;
                 if (length == 0xFFFF)
                     return DBNull.Value;
-                string text = (type == NVarChar ? Encoding.Unicode : Encoding.Latin1).GetString(data, at, length);
+                string text = (type == NVarChar ? Encoding.Unicode : CodePagesEncodingProvider.Instance.GetEncoding(1252)).GetString(data, at, length);
                 at += length;
                 return text;
             }
