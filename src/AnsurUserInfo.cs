@@ -12,40 +12,41 @@ using System.Management;
 
 namespace AnsurUserManagement
 {
-    /// <summary>
-    /// AddUserDetails Method: This method is used to add the user details to the user details table
-    /// 
-    /// Returns:
-    /// -1        -> when an exception occur while adding record to the user information table
-    /// 0         -> when the username is already in table
-    /// 1         -> when the record is successfully added to the table
-    /// 
-    /// Method: AddUserDetails(String UserName,String LoginPassword,String SignaturePaasword,Byte AuthorityLevel,
-    /// Byte PasswordExpiryDuration,String firstname, String lastname,String Uniqueid)
-    /// 
-    /// Parameters:
-    /// UserName               -> User Name to be stored in the database table
-    /// LoginPassword          -> Login Password to be stored in the database table            
-    /// SignaturePaasword      -> Signature Password to be stored in the database table    
-    /// AuthorityLevel         -> User authority level to be stored in the database table (1 -> Administrator)
-    /// PasswordExpiryDuration -> duration in months in which the user has to change his password with which he is logging in
-    /// firstname              -> user's firstname
-    /// lastname               -> user's lastname 
-    /// Uniqueid               -> User's id like employee id
-    /// </summary>
-    /// <param name="Username"></param>
-    /// <param name="LoginDataPassword"></param>
-    /// <param name="SignaturePaasword"></param>
-    /// <param name="AuthorityLevel"></param>
-    /// <param name="PasswordExpiryDuration"></param>
-    /// <param name="firstname"></param>
-    /// <param name="lastname"></param>
-    /// <param name="Uniqueid"></param>
-    /// <returns></returns>
-	[ClassInterface(ClassInterfaceType.None)]
+    [ClassInterface(ClassInterfaceType.None)]
     public class AnsurUserInfo : IAnsurUserInfo
     {
         string msConnectionString = string.Empty;
+
+        /// <summary>
+        /// AddUserDetails Method: This method is used to add the user details to the user details table
+        /// 
+        /// Returns:
+        /// -1        -> when an exception occur while adding record to the user information table
+        /// 0         -> when the username is already in table
+        /// 1         -> when the record is successfully added to the table
+        /// 
+        /// Method: AddUserDetails(String UserName,String LoginPassword,String SignaturePaasword,Byte AuthorityLevel,
+        /// Byte PasswordExpiryDuration,String firstname, String lastname,String Uniqueid)
+        /// 
+        /// Parameters:
+        /// UserName               -> User Name to be stored in the database table
+        /// LoginPassword          -> Login Password to be stored in the database table            
+        /// SignaturePaasword      -> Signature Password to be stored in the database table    
+        /// AuthorityLevel         -> User authority level to be stored in the database table (1 -> Administrator)
+        /// PasswordExpiryDuration -> duration in months in which the user has to change his password with which he is logging in
+        /// firstname              -> user's firstname
+        /// lastname               -> user's lastname 
+        /// Uniqueid               -> User's id like employee id
+        /// </summary>
+        /// <param name="Username"></param>
+        /// <param name="LoginDataPassword"></param>
+        /// <param name="SignaturePaasword"></param>
+        /// <param name="AuthorityLevel"></param>
+        /// <param name="PasswordExpiryDuration"></param>
+        /// <param name="firstname"></param>
+        /// <param name="lastname"></param>
+        /// <param name="Uniqueid"></param>
+        /// <returns></returns>
            public int AddUserDetails(string Username, string LoginDataPassword, string SignaturePaasword, Byte AuthorityLevel, Byte PasswordExpiryDuration,
             string firstname, string lastname, string Uniqueid)
            {
