@@ -213,8 +213,8 @@ namespace AnsurUserManagement
         private string GetLocalIpAddress()
         {
             string strHostName = System.Net.Dns.GetHostName();
-            string ipLocl = Dns.GetHostEntry(strHostName).AddressList[0].ToString();
-            return ipLocl;
+            string ipLocal = Dns.GetHostEntry(strHostName).AddressList[0].ToString();
+            return ipLocal;
         }
 
         public Flags CheckServer(string sIPAddress, string sServerName, string sDataBaseName, String sUID, String sPwd, byte bConnectionTimeOut)
@@ -344,10 +344,10 @@ namespace AnsurUserManagement
                {
                    using (SqlConnection cn = new SqlConnection(msConnectionString))
                    {
-                       using (SqlCommand cmdSelectCount = new SqlCommand("select Username,LoginPassword,SignaturePassword,AuthorityLevel " +
+                       using (SqlCommand cmdSelect = new SqlCommand("select Username,LoginPassword,SignaturePassword,AuthorityLevel " +
                            "from UserDetails where Username =@SelectUserName", cn))
                        {
-                           cmdSelectCount.Parameters.Add("@SelectUserName", SqlDbType.VarChar).Value = UserName ?? string.Empty;
+                           cmdSelect.Parameters.Add("@SelectUserName", SqlDbType.VarChar).Value = UserName ?? string.Empty;
                            SqlDataReader dtrSelect = null;
                            try
                            {
@@ -362,7 +362,7 @@ namespace AnsurUserManagement
 
                                cn.Open();
                                {                            
-                                   dtrSelect = (cmdSelectCount.ExecuteReader());
+                                   dtrSelect = (cmdSelect.ExecuteReader());
                                    {
                                        if (dtrSelect.HasRows)
                                        {
@@ -374,7 +374,7 @@ namespace AnsurUserManagement
                                            }
                                            dtrSelect.Close();
 
-                                           if ((OldAuthority != 1) || (AuthorityLevel == 1) || (GetnoOfAdminstrator() > 1)) ////if you are updating an old administrator's authority and if there is only one administrator his authority cannot be modified               
+                                           if ((OldAuthority != 1) || (AuthorityLevel == 1) || (GetNoOfAdministrators() > 1)) ////if you are updating an old administrator's authority and if there is only one administrator his authority cannot be modified               
                                            {
                                                //checking the previous password with that of the new one
                                                if (LoginPassword != OldLoginPassword)
@@ -390,28 +390,28 @@ namespace AnsurUserManagement
                                                strLoginPassword = EncryptPassword(LoginPassword);
                                                strSignaturePassword = EncryptPassword(SignaturePassword);
 
-                                               cmdSelectCount.Parameters.Add("@UserName", SqlDbType.VarChar);
-                                               cmdSelectCount.Parameters.Add("@LoginPassword", SqlDbType.VarChar);
-                                               cmdSelectCount.Parameters.Add("@SignaturePassword", SqlDbType.VarChar);
-                                               cmdSelectCount.Parameters.Add("@AuthorityLevel", SqlDbType.Int);
-                                               cmdSelectCount.Parameters.Add("@PasswordExpiryDuration", SqlDbType.Int);
-                                               cmdSelectCount.Parameters.Add("@FirstName", SqlDbType.VarChar);
-                                               cmdSelectCount.Parameters.Add("@LastName", SqlDbType.VarChar);
-                                               cmdSelectCount.Parameters.Add("@LoginPasswordChangeDate", SqlDbType.DateTime);
-                                               cmdSelectCount.Parameters.Add("@SignaturePasswordChangeDate", SqlDbType.DateTime);
-                                               cmdSelectCount.Parameters.Add("@LoginPasswordChanged", SqlDbType.Bit);
-                                               cmdSelectCount.Parameters.Add("@SignaturePasswordChanged", SqlDbType.Bit);
-                                               cmdSelectCount.Parameters["@UserName"].Value = UserName;
-                                               cmdSelectCount.Parameters["@LoginPassword"].Value = strLoginPassword;
-                                               cmdSelectCount.Parameters["@SignaturePassword"].Value = strSignaturePassword;
-                                               cmdSelectCount.Parameters["@AuthorityLevel"].Value = AuthorityLevel;
-                                               cmdSelectCount.Parameters["@PasswordExpiryDuration"].Value = PasswordExpiryDuration;
-                                               cmdSelectCount.Parameters["@FirstName"].Value = FirstName;
-                                               cmdSelectCount.Parameters["@LastName"].Value = Lastname;
-                                               cmdSelectCount.Parameters["@LoginPasswordChangeDate"].Value = DateTime.Now;
-                                               cmdSelectCount.Parameters["@SignaturePasswordChangeDate"].Value = DateTime.Now;
-                                               cmdSelectCount.Parameters["@LoginPasswordChanged"].Value = 1;
-                                               cmdSelectCount.Parameters["@SignaturePasswordChanged"].Value = 1;
+                                               cmdSelect.Parameters.Add("@UserName", SqlDbType.VarChar);
+                                               cmdSelect.Parameters.Add("@LoginPassword", SqlDbType.VarChar);
+                                               cmdSelect.Parameters.Add("@SignaturePassword", SqlDbType.VarChar);
+                                               cmdSelect.Parameters.Add("@AuthorityLevel", SqlDbType.Int);
+                                               cmdSelect.Parameters.Add("@PasswordExpiryDuration", SqlDbType.Int);
+                                               cmdSelect.Parameters.Add("@FirstName", SqlDbType.VarChar);
+                                               cmdSelect.Parameters.Add("@LastName", SqlDbType.VarChar);
+                                               cmdSelect.Parameters.Add("@LoginPasswordChangeDate", SqlDbType.DateTime);
+                                               cmdSelect.Parameters.Add("@SignaturePasswordChangeDate", SqlDbType.DateTime);
+                                               cmdSelect.Parameters.Add("@LoginPasswordChanged", SqlDbType.Bit);
+                                               cmdSelect.Parameters.Add("@SignaturePasswordChanged", SqlDbType.Bit);
+                                               cmdSelect.Parameters["@UserName"].Value = UserName;
+                                               cmdSelect.Parameters["@LoginPassword"].Value = strLoginPassword;
+                                               cmdSelect.Parameters["@SignaturePassword"].Value = strSignaturePassword;
+                                               cmdSelect.Parameters["@AuthorityLevel"].Value = AuthorityLevel;
+                                               cmdSelect.Parameters["@PasswordExpiryDuration"].Value = PasswordExpiryDuration;
+                                               cmdSelect.Parameters["@FirstName"].Value = FirstName;
+                                               cmdSelect.Parameters["@LastName"].Value = Lastname;
+                                               cmdSelect.Parameters["@LoginPasswordChangeDate"].Value = DateTime.Now;
+                                               cmdSelect.Parameters["@SignaturePasswordChangeDate"].Value = DateTime.Now;
+                                               cmdSelect.Parameters["@LoginPasswordChanged"].Value = 1;
+                                               cmdSelect.Parameters["@SignaturePasswordChanged"].Value = 1;
                                                //updating password change date and other corresponding parameters only if the password has been changed
                                                if ((LPasswordChange == true)&& (SPasswordChange == true))
                                                {
@@ -435,8 +435,8 @@ namespace AnsurUserManagement
                                                    Command = "Update UserDetails Set AuthorityLevel=@AuthorityLevel, PasswordExpiryDuration=@PasswordExpiryDuration, FirstName=@FirstName, LastName=@LastName where Username=@Username";
                                                }
 
-                                               cmdSelectCount.CommandText = Command;
-                                               cmdSelectCount.ExecuteNonQuery();
+                                               cmdSelect.CommandText = Command;
+                                               cmdSelect.ExecuteNonQuery();
                                                UpdateUserDetails = 1;//record updated successfully
                                            }
                                        }
@@ -459,7 +459,7 @@ namespace AnsurUserManagement
                return UpdateUserDetails;
            }
 
-        private int GetnoOfAdminstrator()
+        private int GetNoOfAdministrators()
         {
             int ncountadmin = 0;
             if (!string.IsNullOrEmpty(this.msConnectionString))
@@ -521,7 +521,7 @@ namespace AnsurUserManagement
                                if (dt.Rows.Count > 0)
                                {
                                    //if its not an admin or if you are deleting an admin and if there are more than one admin deletion takes place
-                                   if ((AuthorityLevel != 1)||(GetnoOfAdminstrator() > 1))
+                                   if ((AuthorityLevel != 1)||(GetNoOfAdministrators() > 1))
                                    {
                                        cmd.CommandText = cmdDelete;
                                        cn.Open();
@@ -566,7 +566,7 @@ namespace AnsurUserManagement
         /// <returns></returns>
         public int ValidateUser(String UserName, String Loginpassword)
            {
-               int iRecordCount = 0;
+               int iAuthorityLevel = 0;
                if (!string.IsNullOrEmpty(this.msConnectionString))           
                {          
                    using (SqlConnection cn = new SqlConnection(msConnectionString))
@@ -604,12 +604,12 @@ namespace AnsurUserManagement
                                                    da.Fill(dt);
                                                    if (dt.Rows.Count > 0)
                                                    {
-                                                       iRecordCount = Convert.ToInt32(dt.Rows[0][0].ToString());
+                                                       iAuthorityLevel = Convert.ToInt32(dt.Rows[0][0].ToString());
                                                    }
                                                }
                                                catch
                                                {
-                                                   iRecordCount = 0;
+                                                   iAuthorityLevel = 0;
                                                }
                                                finally
                                                {
@@ -619,18 +619,18 @@ namespace AnsurUserManagement
                                            }
                                            else
                                            {
-                                               iRecordCount = 0;
+                                               iAuthorityLevel = 0;
                                            }
                                        }
                                        else
                                        {
-                                           iRecordCount = 0;
+                                           iAuthorityLevel = 0;
                                        }
                                    }
                                }
                                catch
                                {
-                                   iRecordCount = 0;
+                                   iAuthorityLevel = 0;
                                }
                                finally
                                {
@@ -641,7 +641,7 @@ namespace AnsurUserManagement
                        }
                    }
                }
-            return iRecordCount;
+            return iAuthorityLevel;
         }
        
         /// <summary>
@@ -661,7 +661,7 @@ namespace AnsurUserManagement
           /// <returns></returns>
        public int IsUserNameAlreadyExists(String UserName)
        {
-           int ISuserNameIsUnique = 0;
+           int iUserNameExists = 0;
 
            if (!string.IsNullOrEmpty(this.msConnectionString))
            {
@@ -678,16 +678,16 @@ namespace AnsurUserManagement
                            da.Fill(dt);
                            if (dt.Rows.Count > 0)
                            {
-                               ISuserNameIsUnique = 1;
+                               iUserNameExists = 1;
                            }
                            else
                            {
-                               ISuserNameIsUnique = 0;
+                               iUserNameExists = 0;
                            }
                        }
                        catch (Exception ex)
                        {
-                           ISuserNameIsUnique = -1;
+                           iUserNameExists = -1;
                        }
                        finally
                        {
@@ -697,7 +697,7 @@ namespace AnsurUserManagement
                    }
                }
            }
-           return ISuserNameIsUnique;
+           return iUserNameExists;
        }
 
        /// <summary>
@@ -721,7 +721,7 @@ namespace AnsurUserManagement
        /// <returns></returns>
            public int EnabledUser(String UserName, Boolean isEnabled, Byte AuthorityLevel)
            {
-               int IsEnabled = 0;
+               int EnabledUser = 0;
                if (!string.IsNullOrEmpty(this.msConnectionString))           
                {
                    using (SqlConnection cn = new SqlConnection(msConnectionString))
@@ -737,19 +737,19 @@ namespace AnsurUserManagement
                                if (dt.Rows.Count > 0)
                                {
                                    //if it is not an admin or if you are modifying an admin and if there are more than one admin enabled status modification takes place
-                                   if ((AuthorityLevel != 1)||(GetnoOfAdminstrator() > 1))
+                                   if ((AuthorityLevel != 1)||(GetNoOfAdministrators() > 1))
                                    {
                                            cmd.CommandText = "Update UserDetails Set IsEnabled=@IsEnabled where Username=@UserName";
                                            cmd.Parameters.Add("@IsEnabled", SqlDbType.Bit).Value = isEnabled;
                                            cn.Open();
                                            cmd.ExecuteNonQuery();
-                                           IsEnabled = 1;//username found and successfully updated
+                                           EnabledUser = 1;//username found and successfully updated
                                    }
                                }
                            }
                            catch
                            {
-                               IsEnabled = -1;
+                               EnabledUser = -1;
                            }
                            finally
                            {
@@ -759,7 +759,7 @@ namespace AnsurUserManagement
                        }
                    }
                }
-            return IsEnabled;
+            return EnabledUser;
         }
 
 
@@ -920,14 +920,14 @@ namespace AnsurUserManagement
                            "datediff(dd,getdate(),(dateadd(mm,PasswordExpiryDuration,SignaturePasswordChangeDate))) AS ExpiryDurationSignaturePassword from UserDetails ", cn))
                        {
                            SqlDataAdapter da = new SqlDataAdapter(SelectCommand);
-                           DataTable dtrSelect = new DataTable();
+                           DataTable dtSelect = new DataTable();
                            try
                            {
-                               da.Fill(dtrSelect);
+                               da.Fill(dtSelect);
                                Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
-                               if (index <= (dtrSelect.Rows.Count - 1))//checking whether the obtained index is valid within the range of users or not
+                               if (index <= (dtSelect.Rows.Count - 1))//checking whether the obtained index is valid within the range of users or not
                                {
-                                   DataRow drSelect = dtrSelect.Rows[index];
+                                   DataRow drSelect = dtSelect.Rows[index];
                                    string strLoginPassword = DecryptPassword((string)drSelect["LoginPassword"]);
                                    string strSignaturePassword = DecryptPassword((string)drSelect["SignaturePassword"]);
                                    userDetails.UserName = (string)drSelect["UserName"];
@@ -961,7 +961,7 @@ namespace AnsurUserManagement
                            finally
                            {
                                da.Dispose();
-                               dtrSelect.Dispose();
+                               dtSelect.Dispose();
                            }                   
                        }
                    }
