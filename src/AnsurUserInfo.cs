@@ -8,6 +8,7 @@ using System.Globalization;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.Management;
+using System.Text;
 #endregion
 
 namespace AnsurUserManagement
@@ -107,7 +108,7 @@ namespace AnsurUserManagement
                                    AddUserDetails = 1;//record added successfully
                                }
                            }
-                           catch (Exception ex)
+                           catch
                            {
                                AddUserDetails = -1;
                            }
@@ -138,7 +139,7 @@ namespace AnsurUserManagement
                         try
                         {
                             sqlconn.Open();
-                            sqlDataRdr = (sqlComm.ExecuteReader());
+                            sqlDataRdr = sqlComm.ExecuteReader();
                             if (sqlDataRdr.Read())
                             {
                                 if (sqlDataRdr.GetValue(0).ToString() == DBName)
@@ -165,16 +166,14 @@ namespace AnsurUserManagement
             {
                 try
                 {
-                    PingReply PingReply = null;
-                    IPAddress ipAddress = null;
-                    ipAddress = IPAddress.Parse(ipAddressString);
-                    PingReply = objPing.Send(ipAddress, timeOut);
+                    IPAddress ipAddress = IPAddress.Parse(ipAddressString);
+                    PingReply PingReply = objPing.Send(ipAddress, timeOut);
                     if (PingReply.Status == IPStatus.Success)
                     {
                         bPingResult = true;
                     }
                 }
-                catch (Exception ex)
+                catch
                 {
                     bPingResult = false;
                 }
@@ -212,7 +211,7 @@ namespace AnsurUserManagement
 
         private string GetLocalIpAddress()
         {
-            string strHostName = System.Net.Dns.GetHostName();
+            string strHostName = Dns.GetHostName();
             string ipLocal = Dns.GetHostEntry(strHostName).AddressList[0].ToString();
             return ipLocal;
         }
@@ -226,7 +225,7 @@ namespace AnsurUserManagement
 
             try
             {
-                sLocalMachineName = System.Net.Dns.GetHostName();
+                sLocalMachineName = Dns.GetHostName();
                 ipAddrLocal = Dns.GetHostEntry(sLocalMachineName).AddressList[0].ToString();
                 if ((String.Compare(ipAddrLocal, "127.0.0.1", true) == 0) ||
                     (String.Compare(ipAddrLocal, sIPAddress, true) == 0) || (String.Compare(sLocalMachineName, sIPAddress, true) == 0))
@@ -251,9 +250,8 @@ namespace AnsurUserManagement
                 }
                 else
                 {
-                    int iTimeOut = 0;
-                    iTimeOut = 1000 * (bConnectionTimeOut);
-                    sIPAddress = System.Net.Dns.GetHostEntry(sIPAddress).AddressList[0].ToString();
+                    int iTimeOut = 1000 * bConnectionTimeOut;
+                    sIPAddress = Dns.GetHostEntry(sIPAddress).AddressList[0].ToString();
                     if (Ping(sIPAddress, iTimeOut))
                     {
                         msConnectionString = new SqlConnectionStringBuilder { DataSource = sIPAddress + "\\" + sServerName, InitialCatalog = sDataBaseName, UserID = sUID, Password = sPwd }.ConnectionString;
@@ -269,7 +267,7 @@ namespace AnsurUserManagement
                     }
                 }
             }
-            catch (Exception ex)
+            catch
             {
 
             }
@@ -280,12 +278,12 @@ namespace AnsurUserManagement
         {
             if (string.IsNullOrEmpty(strPassword) == false)
 	        {
-		        byte[] EncryptedPwd = System.Text.CodePagesEncodingProvider.Instance.GetEncoding(1252).GetBytes(strPassword);
+		        byte[] EncryptedPwd = CodePagesEncodingProvider.Instance.GetEncoding(1252).GetBytes(strPassword);
                 for (int i = 0; i < EncryptedPwd.Length; i++)
                 {
                     EncryptedPwd[i] = (byte)(EncryptedPwd[i] + 4);
                 }
-                strPassword = System.Text.CodePagesEncodingProvider.Instance.GetEncoding(1252).GetString(EncryptedPwd);
+                strPassword = CodePagesEncodingProvider.Instance.GetEncoding(1252).GetString(EncryptedPwd);
 	        }
 
             return strPassword;
@@ -295,12 +293,12 @@ namespace AnsurUserManagement
         {
             if (string.IsNullOrEmpty(strPassword) == false)
             {
-                byte[] DecryptedPwd = System.Text.CodePagesEncodingProvider.Instance.GetEncoding(1252).GetBytes(strPassword);
+                byte[] DecryptedPwd = CodePagesEncodingProvider.Instance.GetEncoding(1252).GetBytes(strPassword);
                 for (int i = 0; i < DecryptedPwd.Length; i++)
                 {
                     DecryptedPwd[i] = (byte)(DecryptedPwd[i] - 4);
                 }
-                strPassword = System.Text.CodePagesEncodingProvider.Instance.GetEncoding(1252).GetString(DecryptedPwd);
+                strPassword = CodePagesEncodingProvider.Instance.GetEncoding(1252).GetString(DecryptedPwd);
             }
             return strPassword;
         }
@@ -362,7 +360,7 @@ namespace AnsurUserManagement
 
                                cn.Open();
                                {                            
-                                   dtrSelect = (cmdSelect.ExecuteReader());
+                                   dtrSelect = cmdSelect.ExecuteReader();
                                    {
                                        if (dtrSelect.HasRows)
                                        {
@@ -581,7 +579,7 @@ namespace AnsurUserManagement
                                try
                                {
                                    cn.Open();
-                                   dtrSelect = (cmd1.ExecuteReader());
+                                   dtrSelect = cmd1.ExecuteReader();
                                    {
                                        if (dtrSelect.HasRows == true)
                                        {
@@ -685,7 +683,7 @@ namespace AnsurUserManagement
                                iUserNameExists = 0;
                            }
                        }
-                       catch (Exception ex)
+                       catch
                        {
                            iUserNameExists = -1;
                        }
@@ -813,7 +811,7 @@ namespace AnsurUserManagement
                                    Passwordupdated = 1;// record found and updated successfully
                                }
                            }
-                           catch (Exception ex)
+                           catch
                            {
                                Passwordupdated = -1;
                            }
@@ -935,17 +933,17 @@ namespace AnsurUserManagement
                                    userDetails.SignaturePassword = strSignaturePassword;
                                    userDetails.firstName = (string)drSelect["FirstName"];
                                    userDetails.lastName = (string)drSelect["LastName"];
-                                   userDetails.authorityLevel = Convert.ToByte(Convert.ToString(drSelect["AuthorityLevel"]));
+                                   userDetails.authorityLevel = Convert.ToByte(drSelect["AuthorityLevel"]);
                                    userDetails.uniqueId = (string)drSelect["UniqueID"];
-                                   userDetails.passwordExpiration = Convert.ToByte(Convert.ToString(drSelect["PasswordExpiryDuration"]));
-                                   DateTime dttemp = Convert.ToDateTime(Convert.ToString(drSelect["LoginPasswordChangeDate"]));
-                                   userDetails.LoginPwdChangeDay = Convert.ToByte(Convert.ToString(dttemp.Day));
-                                   userDetails.LoginPwdChangeMonth = Convert.ToByte(Convert.ToString(dttemp.Month));
-                                   userDetails.LoginPwdChangeYear = Convert.ToInt16(Convert.ToString(dttemp.Year));
-                                   dttemp = Convert.ToDateTime(Convert.ToString(drSelect["SignaturePasswordChangeDate"]));
-                                   userDetails.SignPwdChangeDay = Convert.ToByte(Convert.ToString(dttemp.Day));
-                                   userDetails.SignPwdChangeMonth = Convert.ToByte(Convert.ToString(dttemp.Month));
-                                   userDetails.SignPwdChangeYear = Convert.ToInt16(Convert.ToString(dttemp.Year));
+                                   userDetails.passwordExpiration = Convert.ToByte(drSelect["PasswordExpiryDuration"]);
+                                   DateTime dttemp = Convert.ToDateTime(drSelect["LoginPasswordChangeDate"]);
+                                   userDetails.LoginPwdChangeDay = Convert.ToByte(dttemp.Day);
+                                   userDetails.LoginPwdChangeMonth = Convert.ToByte(dttemp.Month);
+                                   userDetails.LoginPwdChangeYear = Convert.ToInt16(dttemp.Year);
+                                   dttemp = Convert.ToDateTime(drSelect["SignaturePasswordChangeDate"]);
+                                   userDetails.SignPwdChangeDay = Convert.ToByte(dttemp.Day);
+                                   userDetails.SignPwdChangeMonth = Convert.ToByte(dttemp.Month);
+                                   userDetails.SignPwdChangeYear = Convert.ToInt16(dttemp.Year);
                                    userDetails.isEnabled = Convert.ToByte(drSelect["IsEnabled"]);
                                    userDetails.loginpasswordchanged = Convert.ToByte(drSelect["LoginPasswordChanged"]);
                                    userDetails.signaturepasswordChanged = Convert.ToByte(drSelect["SignaturePasswordChanged"]);
@@ -1031,7 +1029,7 @@ namespace AnsurUserManagement
                            try
                            {
                                cn.Open();
-                               dtrSelect = (cmdSelect.ExecuteReader());
+                               dtrSelect = cmdSelect.ExecuteReader();
                                {
                                    if (dtrSelect.HasRows)
                                    {
@@ -1045,17 +1043,17 @@ namespace AnsurUserManagement
                                            userDetails.SignaturePassword = strSignaturePassword;
                                            userDetails.firstName = (string)dtrSelect["FirstName"];
                                            userDetails.lastName = (string)dtrSelect["LastName"];
-                                           userDetails.authorityLevel = Convert.ToByte(Convert.ToString(dtrSelect["AuthorityLevel"]));
+                                           userDetails.authorityLevel = Convert.ToByte(dtrSelect["AuthorityLevel"]);
                                            userDetails.uniqueId = (string)dtrSelect["UniqueID"];
-                                           userDetails.passwordExpiration = Convert.ToByte(Convert.ToString(dtrSelect["PasswordExpiryDuration"]));
-                                           DateTime dttemp = Convert.ToDateTime(Convert.ToString(dtrSelect["LoginPasswordChangeDate"]));
-                                           userDetails.LoginPwdChangeDay = Convert.ToByte(Convert.ToString(dttemp.Day));
-                                           userDetails.LoginPwdChangeMonth = Convert.ToByte(Convert.ToString(dttemp.Month));
-                                           userDetails.LoginPwdChangeYear = Convert.ToInt16(Convert.ToString(dttemp.Year));
-                                           dttemp = Convert.ToDateTime(Convert.ToString(dtrSelect["SignaturePasswordChangeDate"]));
-                                           userDetails.SignPwdChangeDay = Convert.ToByte(Convert.ToString(dttemp.Day));
-                                           userDetails.SignPwdChangeMonth = Convert.ToByte(Convert.ToString(dttemp.Month));
-                                           userDetails.SignPwdChangeYear = Convert.ToInt16(Convert.ToString(dttemp.Year));
+                                           userDetails.passwordExpiration = Convert.ToByte(dtrSelect["PasswordExpiryDuration"]);
+                                           DateTime dttemp = Convert.ToDateTime(dtrSelect["LoginPasswordChangeDate"]);
+                                           userDetails.LoginPwdChangeDay = Convert.ToByte(dttemp.Day);
+                                           userDetails.LoginPwdChangeMonth = Convert.ToByte(dttemp.Month);
+                                           userDetails.LoginPwdChangeYear = Convert.ToInt16(dttemp.Year);
+                                           dttemp = Convert.ToDateTime(dtrSelect["SignaturePasswordChangeDate"]);
+                                           userDetails.SignPwdChangeDay = Convert.ToByte(dttemp.Day);
+                                           userDetails.SignPwdChangeMonth = Convert.ToByte(dttemp.Month);
+                                           userDetails.SignPwdChangeYear = Convert.ToInt16(dttemp.Year);
                                            userDetails.isEnabled = Convert.ToByte(dtrSelect["IsEnabled"]);
                                            userDetails.loginpasswordchanged = Convert.ToByte(dtrSelect["LoginPasswordChanged"]);
                                            userDetails.signaturepasswordChanged = Convert.ToByte(dtrSelect["SignaturePasswordChanged"]);
