@@ -17,6 +17,8 @@ namespace AnsurUserManagement
     public class AnsurUserInfo : IAnsurUserInfo
     {
         string msConnectionString = string.Empty;
+        // code page of the varchar columns that hold the passwords
+        private static readonly Encoding PasswordEncoding = CodePagesEncodingProvider.Instance.GetEncoding(1252);
 
         /// <summary>
         /// AddUserDetails Method: This method is used to add the user details to the user details table
@@ -278,12 +280,12 @@ namespace AnsurUserManagement
         {
             if (string.IsNullOrEmpty(strPassword) == false)
 	        {
-		        byte[] EncryptedPwd = CodePagesEncodingProvider.Instance.GetEncoding(1252).GetBytes(strPassword);
+		        byte[] EncryptedPwd = PasswordEncoding.GetBytes(strPassword);
                 for (int i = 0; i < EncryptedPwd.Length; i++)
                 {
                     EncryptedPwd[i] = (byte)(EncryptedPwd[i] + 4);
                 }
-                strPassword = CodePagesEncodingProvider.Instance.GetEncoding(1252).GetString(EncryptedPwd);
+                strPassword = PasswordEncoding.GetString(EncryptedPwd);
 	        }
 
             return strPassword;
@@ -293,12 +295,12 @@ namespace AnsurUserManagement
         {
             if (string.IsNullOrEmpty(strPassword) == false)
             {
-                byte[] DecryptedPwd = CodePagesEncodingProvider.Instance.GetEncoding(1252).GetBytes(strPassword);
+                byte[] DecryptedPwd = PasswordEncoding.GetBytes(strPassword);
                 for (int i = 0; i < DecryptedPwd.Length; i++)
                 {
                     DecryptedPwd[i] = (byte)(DecryptedPwd[i] - 4);
                 }
-                strPassword = CodePagesEncodingProvider.Instance.GetEncoding(1252).GetString(DecryptedPwd);
+                strPassword = PasswordEncoding.GetString(DecryptedPwd);
             }
             return strPassword;
         }
